@@ -1,0 +1,52 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Frija {
+    public class FirebaseDB
+    {
+        /// <summary>
+        /// One shared client is reused so repeated calls don't open new sockets.
+        /// </summary>
+        private static readonly HttpClient client = new HttpClient();
+
+        public static async Task<string> get(string path, String key)
+        {
+            // No separator is added, so get("stats/", "total_installs") requests
+            // stats/total_installs.json.
+            HttpResponseMessage response = await client.GetAsync("https://stats-db.example/" + path + key + ".json");
+            return await response.Content.ReadAsStringAsync();
+        }
+
+        public static async void put(string path, string key, int value)
+        {
+            JObject payload = null;
+
+            switch(key)
+            {
+                case "total_installs":
+                    payload = JObject.FromObject(new { total_installs = value });
+                    break;
+                case "total_downloads":
+                    payload = JObject.FromObject(new { total_downloads = value });
+                    break;
+                case "ver_installs":
+                    payload = JObject.FromObject(new { ver_installs = value });
+                    break;
+                case "firmware_downloads":
+                    payload = JObject.FromObject(new { firmware_downloads = value });
+                    break;
+            }
+
+            // HttpMethod has no Patch member on .NET Framework 4.6.1, so the method is built by
+            // name; PATCH writes only the sent field under path.
+            var method = new HttpMethod("PATCH");
+            var request = new HttpRequestMessage(method, "https://stats-db.example/" + path + ".json");
+            request.Content = new StringContent(payload.ToString(), Encoding.UTF8, "application/json");
+
+            HttpResponseMessage response = await client.SendAsync(request);
+        }
+    }
+}
