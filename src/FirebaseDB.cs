@@ -12,11 +12,16 @@ namespace Frija {
         /// </summary>
         private static readonly HttpClient client = new HttpClient();
 
-        public static async Task<string> get(string path, String key)
+        /// <summary>
+        /// FRIJA_STATS_URL points a run or a test at another stats database.
+        /// </summary>
+        private static readonly string baseUrl = Environment.GetEnvironmentVariable("FRIJA_STATS_URL") ?? "https://stats-db.example/";
+
+        public static async Task<string> get(string path, String key = "")
         {
             // No separator is added, so get("stats/", "total_installs") requests
             // stats/total_installs.json.
-            HttpResponseMessage response = await client.GetAsync("https://stats-db.example/" + path + key + ".json");
+            HttpResponseMessage response = await client.GetAsync(baseUrl + path + key + ".json");
             return await response.Content.ReadAsStringAsync();
         }
 
@@ -43,10 +48,16 @@ namespace Frija {
             // HttpMethod has no Patch member on .NET Framework 4.6.1, so the method is built by
             // name; PATCH writes only the sent field under path.
             var method = new HttpMethod("PATCH");
-            var request = new HttpRequestMessage(method, "https://stats-db.example/" + path + ".json");
+            var request = new HttpRequestMessage(method, baseUrl + path + ".json");
             request.Content = new StringContent(payload.ToString(), Encoding.UTF8, "application/json");
 
             HttpResponseMessage response = await client.SendAsync(request);
+        }
+
+        /*adds payload under path as a new child, with a key the database makes*/
+        public static async Task post(string path, JObject payload)
+        {
+            HttpResponseMessage response = await client.PostAsync(baseUrl + path + ".json", new StringContent(payload.ToString(), Encoding.UTF8, "application/json"));
         }
     }
 }

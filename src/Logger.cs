@@ -68,6 +68,7 @@ namespace Frija
             }
             if (!nologging)
             {
+                ClearTextControl();
                 if (!raw)
                 {
                     str += "\n";

@@ -321,7 +321,7 @@ namespace Frija
                     {
                         // A node without the field makes GetValue return null. The exception is
                         // caught and the count stays 0.
-                        installVal = Convert.ToInt32(jsonInstallation.GetValue("installs").ToString());
+                        installVal = Convert.ToInt32(jsonInstallation.GetValue("ver_installs").ToString());
                     }
                     catch (Exception ex)
                     {
@@ -630,6 +630,7 @@ namespace Frija
             }
             else if (button_download.Content.ToString() == "Resume")
             {
+                Utility.TaskBarProgressState(false);
                 button_download.Content = "Pause";
                 button_stop.IsEnabled = true;
                 Logger.WriteLog("Firmware download resumed", false, true);
@@ -735,6 +736,8 @@ namespace Frija
             bgWork.RunWorkerCompleted += delegate (object o, RunWorkerCompletedEventArgs _e)
             {
                 File.Delete(saveName);
+                // Cleared here too: after a Pause no download runs that would clear it.
+                downloadPaused = false;
                 button_download.Content = "Download";
                 button_stop.IsEnabled = false;
                 Logger.WriteLog("Firmware download stopped", false, true);
