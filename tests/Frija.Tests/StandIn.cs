@@ -23,7 +23,8 @@ static class StandIn
         StatsDb.Program.Start(port);
         url = $"http://127.0.0.1:{port}/";
         Environment.SetEnvironmentVariable("FRIJA_STATS_URL", url);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Directory.CreateTempSubdirectory("frija").FullName, "data"));
+        // GetFolderPath answers "" for a folder that does not exist.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("frija").CreateSubdirectory("data").FullName);
     }
 
     public static Task Patch(string path, string json) =>
