@@ -25,7 +25,7 @@ namespace Frija {
             return await response.Content.ReadAsStringAsync();
         }
 
-        public static async void put(string path, string key, int value)
+        public static async Task put(string path, string key, int value)
         {
             JObject payload = null;
 

@@ -165,16 +165,15 @@ namespace Frija
                         // Moves Frija.xml into %localappdata%\Frija, creating the folder when it
                         // does not exist, and then restarts Frija.exe.
                         outputFile.WriteLine("IF EXIST \"%localappdata%\\Frija\\Frija.xml\" (");
-                        outputFile.WriteLine("    COPY /Y \"Frija.xml\" \"%localappdata%\\Frija\\Frija.xml\")");
+                        outputFile.WriteLine("    COPY /Y \"Frija.xml\" \"%localappdata%\\Frija\\Frija.xml\"");
                         outputFile.WriteLine("    del \"Frija.xml\"");
-                        outputFile.WriteLine(")");
-                        outputFile.WriteLine("ELSE (");
+                        outputFile.WriteLine(") ELSE (");
                         outputFile.WriteLine("    mkdir \"%localappdata%\\Frija\\\"");
                         outputFile.WriteLine("    COPY /Y \"Frija.xml\" \"%localappdata%\\Frija\\Frija.xml\"");
                         outputFile.WriteLine("    del \"Frija.xml\"");
                         outputFile.WriteLine(")");
                         outputFile.WriteLine("Start Frija.exe");
-                        outputFile.WriteLine("(goto) 2>nul & del \" % ~f0\"");
+                        outputFile.WriteLine("(goto) 2>nul & del \"%~f0\"");
                     }
                     Process.Start(path);
                     Application.Current.Shutdown();
@@ -311,25 +310,33 @@ namespace Frija
             string installed = await Settings.ReadSetting("version-" + versionInt);
             if (!installed.Equals("installed"))
             {
-                string getInstallJson = await FirebaseDB.get("usage/version-" + versionInt);
-                int installVal = 0;
-                // A missing node reads back as the text "null", so the count starts at 0.
-                if (getInstallJson != null && !getInstallJson.Equals("null"))
+                // Offline, get throws; the version stays unmarked, so a later start counts it.
+                try
                 {
-                    JObject jsonInstallation = JObject.Parse(getInstallJson);
-                    try
+                    string getInstallJson = await FirebaseDB.get("usage/version-" + versionInt);
+                    int installVal = 0;
+                    // A missing node reads back as the text "null", so the count starts at 0.
+                    if (getInstallJson != null && !getInstallJson.Equals("null"))
                     {
-                        // A node without the field makes GetValue return null. The exception is
-                        // caught and the count stays 0.
-                        installVal = Convert.ToInt32(jsonInstallation.GetValue("ver_installs").ToString());
+                        JObject jsonInstallation = JObject.Parse(getInstallJson);
+                        try
+                        {
+                            // A node without the field makes GetValue return null. The exception is
+                            // caught and the count stays 0.
+                            installVal = Convert.ToInt32(jsonInstallation.GetValue("ver_installs").ToString());
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.WriteLog("Exception: " + ex.Message, false, false);
+                        }
                     }
-                    catch (Exception ex)
-                    {
-                        Logger.WriteLog("Exception: " + ex.Message, false, false);
-                    }
+                    FirebaseDB.put("usage/version-" + versionInt, "ver_installs", installVal + 1);
+                    Settings.SetSetting("version-" + versionInt, "installed");
                 }
-                FirebaseDB.put("usage/version-" + versionInt, "ver_installs", installVal + 1);
-                Settings.SetSetting("version-" + versionInt, "installed");
+                catch (Exception ex)
+                {
+                    Logger.WriteLog("Exception: " + ex.Message, false, false);
+                }
             }
             // Set last and process-wide, so it governs connections opened after this point. It
             // accepts a certificate only when there are no policy errors.
@@ -851,8 +858,16 @@ namespace Frija
                 }
                 catch (Exception ex)
                 {
-                    Logger.WriteLog(ex.Message, false, false);
+                    Logger.WriteLog(ex.Message, false, true);
                     Logger.WriteLog(ex.ToString(), false, false);
+                    // The download has ended: Download starts it again, appending to the file.
+                    downloadPaused = false;
+                    button_download.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        button_download.Content = "Download";
+                        button_stop.IsEnabled = false;
+                    }));
+                    down_continue(true);
                 }
             };
             bgDown.RunWorkerAsync();
@@ -918,29 +933,36 @@ namespace Frija
                 // that does not exist reads back as the text "null", which counts as 0.
                 bgWork.RunWorkerCompleted += async delegate (object o, RunWorkerCompletedEventArgs _e)
                 {
-                    string total_download = await FirebaseDB.get("usage/downloads");
-                    int down_count = 0;
-                    if (total_download != null && !total_download.Equals("null"))
+                    try
                     {
-                        JObject jsonDownload = JObject.Parse(total_download);
-                        down_count = Convert.ToInt32(jsonDownload.GetValue("total_downloads").ToString());
+                        string total_download = await FirebaseDB.get("usage/downloads");
+                        int down_count = 0;
+                        if (total_download != null && !total_download.Equals("null"))
+                        {
+                            JObject jsonDownload = JObject.Parse(total_download);
+                            down_count = Convert.ToInt32(jsonDownload.GetValue("total_downloads").ToString());
+                        }
+                        FirebaseDB.put("usage/downloads", "total_downloads", down_count + 1);
+                        string getDownloadJson = await FirebaseDB.get("usage/version-" + versionInt);
+                        int download_count = 0;
+                        if (getDownloadJson != null && !getDownloadJson.Equals("null"))
+                        {
+                            JObject jsonDownload = JObject.Parse(getDownloadJson);
+                            try
+                            {
+                                download_count = Convert.ToInt32(jsonDownload.GetValue("firmware_downloads").ToString());
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.WriteLog("Exception: " + ex.Message, false, false);
+                            }
+                        }
+                        FirebaseDB.put("usage/version-" + versionInt, "firmware_downloads", download_count + 1);
                     }
-                    FirebaseDB.put("usage/downloads", "total_downloads", down_count + 1);
-                    string getDownloadJson = await FirebaseDB.get("usage/version-" + versionInt);
-                    int download_count = 0;
-                    if (getDownloadJson != null && !getDownloadJson.Equals("null"))
+                    catch (Exception ex)
                     {
-                        JObject jsonDownload = JObject.Parse(getDownloadJson);
-                        try
-                        {
-                            download_count = Convert.ToInt32(jsonDownload.GetValue("firmware_downloads").ToString());
-                        }
-                        catch (Exception ex)
-                        {
-                            Logger.WriteLog("Exception: " + ex.Message, false, false);
-                        }
+                        Logger.WriteLog("Exception: " + ex.Message, false, false);
                     }
-                    FirebaseDB.put("usage/version-" + versionInt, "firmware_downloads", download_count + 1);
                     // Awaited through the dispatcher because this completion handler does not run
                     // on the UI thread.
                     await label_speed.Dispatcher.BeginInvoke(new Action(() =>

@@ -62,7 +62,7 @@ namespace Frija
             }
         }
 
-        public async static void SetSetting(string element, string value)
+        public async static Task SetSetting(string element, string value)
         {
             if (File.Exists(settingsFile) == false)
             {

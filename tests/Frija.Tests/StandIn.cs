@@ -12,15 +12,17 @@ static class StandIn
 {
     private static readonly HttpClient client = new();
     private static string url = "";
+    private static int port;
+    private static HttpListener listener = null!;
 
     [ModuleInitializer]
     internal static void Start()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        StatsDb.Program.Start(port);
+        listener = StatsDb.Program.Start(port);
         url = $"http://127.0.0.1:{port}/";
         Environment.SetEnvironmentVariable("FRIJA_STATS_URL", url);
         // GetFolderPath answers "" for a folder that does not exist.
@@ -30,7 +32,21 @@ static class StandIn
     public static Task Patch(string path, string json) =>
         client.PatchAsync(url + path + ".json", new StringContent(json));
 
-    /// <summary>FirebaseDB.put hands back no task, so its effect is read until it shows.</summary>
+    /// <summary>Runs call with the stats database stopped, as on a machine that is offline.</summary>
+    public static async Task Offline(Func<Task> call)
+    {
+        listener.Stop();
+        try
+        {
+            await call();
+        }
+        finally
+        {
+            listener = StatsDb.Program.Start(port);
+        }
+    }
+
+    /// <summary>ReadSetting does not wait for its FirebaseDB.put, so its effect is read until it shows.</summary>
     public static async Task<string> ReadUntil(string path, Func<string, bool> done)
     {
         string value = await FirebaseDB.get(path);

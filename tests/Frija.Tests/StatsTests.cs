@@ -15,17 +15,23 @@ public class StatsTests
         Assert.True(File.Exists(settingsFile));
         Assert.Equal("""{"total_installs":42}""", await StandIn.ReadUntil("usage/installs", value => !value.Contains("41")));
 
-        Settings.SetSetting("version-1400", "installed");
+        await Settings.SetSetting("version-1400", "installed");
         Assert.Equal("installed", await Settings.ReadSetting("version-1400"));
+
+        // Offline, a settings write that must count the install first fails to its caller.
+        File.Delete(settingsFile);
+        await Assert.ThrowsAsync<HttpRequestException>(() => StandIn.Offline(() => Settings.SetSetting("Model", "SM-G998U")));
     }
 
     [Fact]
-    public async Task MissingNodeReadsNullAndPutIsReadBack()
+    public async Task MissingNodeReadsNullPutIsReadBackAndFailsToItsCallerOffline()
     {
         Assert.Equal("null", await FirebaseDB.get("usage/version-1"));
 
-        FirebaseDB.put("usage/version-1", "firmware_downloads", 7);
-        Assert.Equal("""{"firmware_downloads":7}""", await StandIn.ReadUntil("usage/version-1", value => value != "null"));
+        await FirebaseDB.put("usage/version-1", "firmware_downloads", 7);
+        Assert.Equal("""{"firmware_downloads":7}""", await FirebaseDB.get("usage/version-1"));
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => StandIn.Offline(() => FirebaseDB.put("usage/version-1", "firmware_downloads", 8)));
     }
 
     [Fact]
