@@ -990,11 +990,10 @@ namespace Frija
         }
 
         /// <summary>
-        /// Wired to the Auto check box. Together with Checkbox_auto_Click it keeps exactly one box
-        /// checked: clicking an already checked box leaves it checked. The manual group is enabled
-        /// only while Auto is unchecked.
+        /// Together with Checkbox_manual_Click it keeps exactly one box checked: clicking an already
+        /// checked box leaves it checked. The manual group is enabled only while Auto is unchecked.
         /// </summary>
-        private void Checkbox_manual_Click(object sender, RoutedEventArgs e)
+        private void Checkbox_auto_Click(object sender, RoutedEventArgs e)
         {
             if (checkbox_manual.IsChecked == false && checkbox_auto.IsChecked == false)
             {
@@ -1016,9 +1015,9 @@ namespace Frija
         }
 
         /// <summary>
-        /// Wired to the Manual check box; it mirrors Checkbox_manual_Click with the roles swapped.
+        /// Mirrors Checkbox_auto_Click with the roles swapped.
         /// </summary>
-        private void Checkbox_auto_Click(object sender, RoutedEventArgs e)
+        private void Checkbox_manual_Click(object sender, RoutedEventArgs e)
         {
             if (checkbox_auto.IsChecked == false && checkbox_manual.IsChecked == false)
             {
