@@ -13,7 +13,7 @@ namespace Frija
             InitializeComponent();
         }
 
-        private void close_click_event(object sender, RoutedEventArgs e)
+        private void join_click_event(object sender, RoutedEventArgs e)
         {
             const string url = "https://discord.gg/invite/example";
             // UseShellExecute lets the shell open the invite link in the default browser; without

@@ -100,7 +100,7 @@ namespace Frija
             }
         }
 
-        public bool isDiscorMOTD
+        public bool isDiscordMOTD
         {
             get
             {
@@ -258,14 +258,14 @@ namespace Frija
                 string discordMotd = await Settings.ReadSetting("DiscordMOTD");
                 if (discordMotd.ToLower().Equals("true"))
                 {
-                    isDiscorMOTD = true;
+                    isDiscordMOTD = true;
                 }
                 else
                 {
                     DiscordDialog discord_dialog = new DiscordDialog();
                     // Set before showing so that closing the window saves it as true, and the
                     // dialog appears only once.
-                    isDiscorMOTD = true;
+                    isDiscordMOTD = true;
                     await Dispatcher.BeginInvoke(new Action(() =>
                     {
                         DialogHost.Show(discord_dialog, DialogClosingEventHandler);
@@ -292,8 +292,8 @@ namespace Frija
             }
             // Anything but "true" selects Manual, and only that branch enables the manual group,
             // which starts disabled in XAML.
-            string atuoInfo = await Settings.ReadSetting("AutoInfo");
-            if (atuoInfo.ToLower().Equals("true"))
+            string autoInfo = await Settings.ReadSetting("AutoInfo");
+            if (autoInfo.ToLower().Equals("true"))
             {
                 checkbox_auto.IsChecked = true;
                 checkbox_manual.IsChecked = false;
@@ -377,7 +377,7 @@ namespace Frija
             Settings.SetSetting("NightMode", this.isNight.ToString());
             Settings.SetSetting("CheckCRC", this.isCRC.ToString());
             Settings.SetSetting("BinaryNature", this.isBinaryNature.ToString());
-            Settings.SetSetting("DiscordMOTD", this.isDiscorMOTD.ToString());
+            Settings.SetSetting("DiscordMOTD", this.isDiscordMOTD.ToString());
             downloadPaused = true;
             Thread.Sleep(100);
             Imports.FreeModule();
@@ -453,12 +453,12 @@ namespace Frija
                     string discordMotd = await Settings.ReadSetting("DiscordMOTD");
                     if (discordMotd.ToLower().Equals("true"))
                     {
-                        isDiscorMOTD = true;
+                        isDiscordMOTD = true;
                     }
                     else
                     {
                         DiscordDialog discord_dialog = new DiscordDialog();
-                        isDiscorMOTD = true;
+                        isDiscordMOTD = true;
                         await Dispatcher.BeginInvoke(new Action(() =>
                         {
                             DialogHost.Show(discord_dialog, DialogClosingEventHandler);
@@ -607,8 +607,8 @@ namespace Frija
         /// </summary>
         private void loading_start(bool status)
         {
-            card1.IsEnabled = status;
-            card2.IsEnabled = status;
+            card_input.IsEnabled = status;
+            card_firmware.IsEnabled = status;
             if (status == true)
             {
                 grid_dim.Visibility = Visibility.Hidden;
@@ -712,7 +712,7 @@ namespace Frija
                             button_download.Content = "Pause";
                             button_stop.IsEnabled = true;
                             // Cleared before every fresh download. While it is set, download_task
-                            // leaves card1 disabled when it ends.
+                            // leaves card_input disabled when it ends.
                             Utility.ReconnectDownload = false;
                             download_task();
                         }
@@ -880,9 +880,9 @@ namespace Frija
         private void down_continue(bool value)
         {
             bool status = value;
-            card1.Dispatcher.BeginInvoke(new Action(() =>
+            card_input.Dispatcher.BeginInvoke(new Action(() =>
             {
-                card1.IsEnabled = status;
+                card_input.IsEnabled = status;
             }));
         }
 
