@@ -200,26 +200,11 @@ namespace Frija
             SupportDialog.window = this;
             SettingsDialog.window = this;
             UpdateDialog.window = this;
-            TextBox textbox_model = this.textbox_model;
-            string textbox_modelString = await Settings.ReadSetting("Model");
-            textbox_model.Text = textbox_modelString;
-            textbox_model = null;
-            textbox_model = this.textbox_csc;
-            string textbox_cscString = await Settings.ReadSetting("CSC");
-            textbox_model.Text = textbox_cscString;
-            textbox_model = null;
-            textbox_model = this.textbox_pda;
-            string textbox_pdaString = await Settings.ReadSetting("PDAVer");
-            textbox_model.Text = textbox_pdaString;
-            textbox_model = null;
-            textbox_model = this.textbox_manual_csc;
-            string textbox_manual_cscString = await Settings.ReadSetting("CSCVer");
-            textbox_model.Text = textbox_manual_cscString;
-            textbox_model = null;
-            textbox_model = this.textbox_phone;
-            string textbox_phoneString = await Settings.ReadSetting("PHONEVer");
-            textbox_model.Text = textbox_phoneString;
-            textbox_model = null;
+            this.textbox_model.Text = await Settings.ReadSetting("Model");
+            this.textbox_csc.Text = await Settings.ReadSetting("CSC");
+            this.textbox_pda.Text = await Settings.ReadSetting("PDAVer");
+            this.textbox_manual_csc.Text = await Settings.ReadSetting("CSCVer");
+            this.textbox_phone.Text = await Settings.ReadSetting("PHONEVer");
             string nightMode = await Settings.ReadSetting("NightMode");
             if (nightMode.ToLower().Equals("true"))
             {
@@ -877,9 +862,8 @@ namespace Frija
         /// Enables or disables the input card from any thread, which keeps the entries fixed while
         /// a download runs.
         /// </summary>
-        private void down_continue(bool value)
+        private void down_continue(bool status)
         {
-            bool status = value;
             card_input.Dispatcher.BeginInvoke(new Action(() =>
             {
                 card_input.IsEnabled = status;

@@ -45,7 +45,7 @@ namespace Frija
                     }
                     // Read-then-write of the counter, e.g. a stored 41 is written back as 42.
                     FirebaseDB.put("usage/installs", 
-                                    $"total_installs", 
+                                    "total_installs", 
                                     total_installs + 1);
                     CreateSettingsFile();
                 }
@@ -58,7 +58,7 @@ namespace Frija
             catch (Exception e)
             {
                 Logger.WriteLog("Error reading config file: " + e.Message);
-                return await Task.Run(() => string.Empty);
+                return string.Empty;
             }
         }
 
@@ -74,7 +74,7 @@ namespace Frija
                     total_installs = int.Parse(json.GetValue("total_installs").ToString());
                 }
                 FirebaseDB.put("usage/installs",
-                                $"total_installs",
+                                "total_installs",
                                 total_installs + 1);
                 CreateSettingsFile();
             }

@@ -32,9 +32,9 @@ namespace Frija
             var command = DialogHost.CloseDialogCommand;
             // Closes only when a DialogHost can take the command; 0 is passed as the dialog
             // result.
-            if (command.CanExecute(null, (IInputElement)this))
+            if (command.CanExecute(null, this))
             {
-                command.Execute(0, (IInputElement)this);
+                command.Execute(0, this);
             }
         }
     }
